@@ -10,6 +10,7 @@ using MarsFramework.Interfaces;
 using Obvifen.MMS.Entities.PointsBank;
 using MarsFramework.Cryptography;
 using MarsFramework.Helpers;
+using Address = Obvifen.MMS.Entities.Core.Address;
 using System;
 using System.Collections;
 using System.Collections.Generic;
