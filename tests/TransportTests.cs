@@ -1,0 +1,20 @@
+using MarsFramework;
+using MarsFramework.Interfaces;
+using Xunit;
+using static ObnoNia.Tests.Platform;
+
+namespace ObnoNia.Tests
+{
+    /// <summary>Provider calls that do not get an answer: nothing listens on BaseAddress here.</summary>
+    public class TransportTests
+    {
+        private readonly IPointsBankImpl bank = new ObnoNiaPointBankService();
+
+        [Fact]
+        public void ServiceNotRunningGivesSubsystemException()
+        {
+            Assert.Equal(Code(ErrorFields.SUBSYTEM_EXCEPTION),
+                bank.PointBalance(Data(Identity("AUTH-ADA"))).status.StatusCode);
+        }
+    }
+}
