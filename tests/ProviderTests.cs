@@ -7,6 +7,7 @@ using ObnoNia.PointsServiceReplacement;
 using Obvifen.MMS.Entities.Core;
 using Obvifen.MMS.Entities.PointsBank;
 using Xunit;
+using static ObnoNia.Example.Program;
 using static ObnoNia.Tests.Platform;
 
 namespace ObnoNia.Tests
@@ -23,15 +24,20 @@ namespace ObnoNia.Tests
             service.Dispose();
         }
 
+        private T Run<T>(params string[] args)
+        {
+            return (T)Call(bank, args);
+        }
+
         private string Balance(string accountIdentifier)
         {
-            return bank.PointBalance(Data(Identity(accountIdentifier))).participant.pointBalance.pointBalance;
+            return Run<PointBalanceSearchResult>("PointBalance", accountIdentifier).participant.pointBalance.pointBalance;
         }
 
         [Fact]
         public void AccountInfoReturnsTheMember()
         {
-            var result = bank.AccountInfo(Data(Identity("AUTH-ADA")));
+            var result = Run<AccountInfoSearchResult>("AccountInfo", "AUTH-ADA");
 
             Assert.Equal(success, result.status.StatusCode);
             Assert.Equal("5000", result.participant.pointBalance.pointBalance);
@@ -49,13 +55,15 @@ namespace ObnoNia.Tests
         [Fact]
         public void AccountInfoKeepsThePrimaryEmailAndOneNumberPerType()
         {
-            var ada = bank.AccountInfo(Data(Identity("AUTH-ADA"))).participant.contactInformation.contactInformation;
+            var ada = Run<AccountInfoSearchResult>("AccountInfo", "AUTH-ADA").participant.contactInformation
+                .contactInformation;
             Assert.Equal("ada@example.com", ada.emailAddress);
             Assert.Equal(new[] { "WORK 555-0101", "HOME 555-0103", "CELL 555-0104", "FAX 555-0105" },
                 ada.contactNumbers.Select(n => n.phoneType + " " + n.phoneNumber));
 
             // No primary email: the first one; PAGER dropped, "Mobile" matched without case.
-            var alan = bank.AccountInfo(Data(Identity("AUTH-ALAN"))).participant.contactInformation.contactInformation;
+            var alan = Run<AccountInfoSearchResult>("AccountInfo", "AUTH-ALAN").participant.contactInformation
+                .contactInformation;
             Assert.Equal("alan@example.com", alan.emailAddress);
             var number = Assert.Single(alan.contactNumbers);
             Assert.Equal(PhoneType.CELL, number.phoneType);
@@ -65,7 +73,7 @@ namespace ObnoNia.Tests
         [Fact]
         public void DemographicsReturnsContactDataWithoutBalance()
         {
-            var result = bank.Demographics(Data(Identity("AUTH-ALAN")));
+            var result = Run<DemographicsSearchResult>("Demographics", "AUTH-ALAN");
 
             Assert.Equal(success, result.status.StatusCode);
             Assert.Null(result.participant.pointBalance);
@@ -80,7 +88,7 @@ namespace ObnoNia.Tests
         [Fact]
         public void PointBalanceReturnsTheBalance()
         {
-            var result = bank.PointBalance(Data(Identity("AUTH-ALAN")));
+            var result = Run<PointBalanceSearchResult>("PointBalance", "AUTH-ALAN");
 
             Assert.Equal(success, result.status.StatusCode);
             Assert.Equal("250", result.participant.pointBalance.pointBalance);
@@ -89,7 +97,7 @@ namespace ObnoNia.Tests
         [Fact]
         public void RedeemPointsTakesThePointsOff()
         {
-            var result = bank.RedeemPoints(Data(Redeem("AUTH-ADA", 300)));
+            var result = Run<RedeemPointsSearchResult>("RedeemPoints", "AUTH-ADA", "300", "INV-1", "test order");
 
             Assert.Equal(success, result.status.StatusCode);
             Assert.False(string.IsNullOrEmpty(result.transactionInformation.transactionReferenceCode));
@@ -99,9 +107,10 @@ namespace ObnoNia.Tests
         [Fact]
         public void CancelPointsGivesTheRedemptionBack()
         {
-            var redemption = bank.RedeemPoints(Data(Redeem("AUTH-ADA", 300))).transactionInformation.transactionReferenceCode;
+            var redemption = Run<RedeemPointsSearchResult>("RedeemPoints", "AUTH-ADA", "300", "INV-1", "test order")
+                .transactionInformation.transactionReferenceCode;
 
-            var result = bank.CancelPoints(Data(Cancel("500100", redemption, 300)));
+            var result = Run<CancelPointsSearchResult>("CancelPoints", "500100", redemption, "300", "INV-1", "test order");
 
             Assert.Equal(success, result.status.StatusCode);
             Assert.NotEqual(redemption, result.transactionInformation.transactionReferenceCode);
@@ -111,9 +120,10 @@ namespace ObnoNia.Tests
         [Fact]
         public void ReturnPointsGivesPartOfTheRedemptionBack()
         {
-            var redemption = bank.RedeemPoints(Data(Redeem("AUTH-ADA", 300))).transactionInformation.transactionReferenceCode;
+            var redemption = Run<RedeemPointsSearchResult>("RedeemPoints", "AUTH-ADA", "300", "INV-1", "test order")
+                .transactionInformation.transactionReferenceCode;
 
-            var result = bank.ReturnPoints(Data(Return("500100", redemption, 100)));
+            var result = Run<ReturnPointsSearchResult>("ReturnPoints", "500100", redemption, "100", "INV-1", "test order");
 
             Assert.Equal(success, result.status.StatusCode);
             Assert.False(string.IsNullOrEmpty(result.transactionInformation.transactionReferenceCode));
@@ -123,19 +133,20 @@ namespace ObnoNia.Tests
         [Fact]
         public void ProviderErrorsAreMappedWithTheProviderDescription()
         {
-            var unknownMember = bank.AccountInfo(Data(Identity("AUTH-NOBODY"))).status;
+            var unknownMember = Run<AccountInfoSearchResult>("AccountInfo", "AUTH-NOBODY").status;
             Assert.Equal(Code(ErrorFields.PARTICIPANT_ERROR), unknownMember.StatusCode);
             Assert.Equal("MEMBER_NOT_FOUND", unknownMember.DisplayMessage);
 
-            var noPoints = bank.RedeemPoints(Data(Redeem("AUTH-ADA", 0))).status;
+            var noPoints = Run<RedeemPointsSearchResult>("RedeemPoints", "AUTH-ADA", "0", "INV-1", "test order").status;
             Assert.Equal(Code(ErrorFields.INVALID_REQUEST), noPoints.StatusCode);
             Assert.Equal("NUMBER_OF_POINTS_MUST_BE_POSITIVE", noPoints.DisplayMessage);
 
-            var tooMany = bank.RedeemPoints(Data(Redeem("AUTH-ALAN", 251))).status;
+            var tooMany = Run<RedeemPointsSearchResult>("RedeemPoints", "AUTH-ALAN", "251", "INV-1", "test order").status;
             Assert.Equal(Code(ErrorFields.PAYMENT_POINTS_ERROR), tooMany.StatusCode);
             Assert.Equal("INSUFFICIENT_POINTS_BALANCE", tooMany.DisplayMessage);
 
-            var unknownRedemption = bank.ReturnPoints(Data(Return("500200", "RDM-NONE", 10))).status;
+            var unknownRedemption =
+                Run<ReturnPointsSearchResult>("ReturnPoints", "500200", "RDM-NONE", "10", "INV-1", "test order").status;
             Assert.Equal(Code(ErrorFields.ORDER_REQUIRED), unknownRedemption.StatusCode);
             Assert.Equal("POINTS_BANK_TRANSACTION_ID_IS_NOT_FOUND", unknownRedemption.DisplayMessage);
         }

@@ -1,6 +1,8 @@
 using MarsFramework;
 using MarsFramework.Interfaces;
+using Obvifen.MMS.Entities.PointsBank;
 using Xunit;
+using static ObnoNia.Example.Program;
 using static ObnoNia.Tests.Platform;
 
 namespace ObnoNia.Tests
@@ -14,7 +16,7 @@ namespace ObnoNia.Tests
         public void ServiceNotRunningGivesSubsystemException()
         {
             Assert.Equal(Code(ErrorFields.SUBSYTEM_EXCEPTION),
-                bank.PointBalance(Data(Identity("AUTH-ADA"))).status.StatusCode);
+                ((PointBalanceSearchResult)Call(bank, "PointBalance", "AUTH-ADA")).status.StatusCode);
         }
     }
 }

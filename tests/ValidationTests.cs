@@ -5,6 +5,7 @@ using Obvifen.MMS.Entities.Core;
 using Obvifen.MMS.Entities.Participant;
 using Obvifen.MMS.Entities.PointsBank;
 using Xunit;
+using static ObnoNia.Example.Program;
 using static ObnoNia.Tests.Platform;
 
 namespace ObnoNia.Tests
