@@ -747,7 +747,7 @@ namespace ObnoNia
                 // still returns SUCCESS, with response.error set, and the caller maps it.
                 serviceCallStatus = PopulateStatus(ErrorFields.SUCCESS, new Dictionary<string, string>(), true);
             }
-            catch (TimeoutException to)
+            catch (AggregateException to) when (to.InnerException is System.Threading.Tasks.TaskCanceledException)
             {
                 UpdateProviderEvent(Mode.Error);
                 serviceCallStatus = PopulateStatus(ErrorFields.TIMEOUT, new Dictionary<string, string>(), true);
@@ -1022,7 +1022,7 @@ namespace ObnoNia
                     response, Severity.Verbose);
                 serviceCallStatus = PopulateStatus(ErrorFields.SUCCESS, new Dictionary<string, string>(), true);
             }
-            catch (TimeoutException to)
+            catch (AggregateException to) when (to.InnerException is System.Threading.Tasks.TaskCanceledException)
             {
                 UpdateProviderEvent(Mode.Error);
                 serviceCallStatus = PopulateStatus(ErrorFields.TIMEOUT, new Dictionary<string, string>(), true);
@@ -1340,7 +1340,7 @@ namespace ObnoNia
                     response, Severity.Verbose);
                 serviceCallStatus = PopulateStatus(ErrorFields.SUCCESS, new Dictionary<string, string>(), true);
             }
-            catch (TimeoutException to)
+            catch (AggregateException to) when (to.InnerException is System.Threading.Tasks.TaskCanceledException)
             {
                 UpdateProviderEvent(Mode.Error);
                 serviceCallStatus = PopulateStatus(ErrorFields.TIMEOUT, new Dictionary<string, string>(), true);
@@ -1544,7 +1544,7 @@ namespace ObnoNia
                     response, Severity.Verbose);
                 serviceCallStatus = PopulateStatus(ErrorFields.SUCCESS, new Dictionary<string, string>(), true);
             }
-            catch (TimeoutException to)
+            catch (AggregateException to) when (to.InnerException is System.Threading.Tasks.TaskCanceledException)
             {
                 UpdateProviderEvent(Mode.Error);
                 serviceCallStatus = PopulateStatus(ErrorFields.TIMEOUT, new Dictionary<string, string>(), true);
@@ -1791,7 +1791,7 @@ namespace ObnoNia
                     response, Severity.Verbose);
                 serviceCallStatus = PopulateStatus(ErrorFields.SUCCESS, new Dictionary<string, string>(), true);
             }
-            catch (TimeoutException to)
+            catch (AggregateException to) when (to.InnerException is System.Threading.Tasks.TaskCanceledException)
             {
                 UpdateProviderEvent(Mode.Error);
                 serviceCallStatus = PopulateStatus(ErrorFields.TIMEOUT, new Dictionary<string, string>(), true);
@@ -2054,7 +2054,7 @@ namespace ObnoNia
                     response, Severity.Verbose);
                 serviceCallStatus = PopulateStatus(ErrorFields.SUCCESS, new Dictionary<string, string>(), true);
             }
-            catch (TimeoutException to)
+            catch (AggregateException to) when (to.InnerException is System.Threading.Tasks.TaskCanceledException)
             {
                 UpdateProviderEvent(Mode.Error);
                 serviceCallStatus = PopulateStatus(ErrorFields.TIMEOUT, new Dictionary<string, string>(), true);
