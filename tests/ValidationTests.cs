@@ -56,5 +56,18 @@ namespace ObnoNia.Tests
                 participantIdentity = withoutParm, returnDetails = new ReturnDetails { returnInformation = information }
             })).status.StatusCode);
         }
+
+        [Fact]
+        public void AnExceptionInsideAnOperationGivesProcessFailure()
+        {
+            // Without the platform's event no provider event can be made, so the operation throws.
+            var data = Data(Identity("AUTH-ADA"));
+            data.iEvent = null;
+
+            var status = bank.PointBalance(data).status;
+
+            Assert.Equal(Code(ErrorFields.PROCESS_FAILURE), status.StatusCode);
+            Assert.Contains("ObnoNia", Assert.Single(status.DetailedMessage));
+        }
     }
 }
