@@ -695,7 +695,7 @@ namespace ObnoNia
                 // duration covers mainly the HTTP exchange.
                 providerEvent.StartDateTime = DateTime.Now;
                 int timeout;
-                HttpClient client = new HttpClient();
+                using HttpClient client = new HttpClient();
                 // TimeOut is in milliseconds. A missing or non-numeric value falls back to 60000,
                 // which is 60 seconds.
                 client.Timeout = int.TryParse(ConfigurationManager.AppSettings["TimeOut"], out timeout)
@@ -708,7 +708,7 @@ namespace ObnoNia
 
                 client.BaseAddress = new Uri(baseAddress);
 
-                HttpResponseMessage response1 = client.GetAsync(ConfigurationManager.AppSettings["ProfileUri"]).Result;
+                using HttpResponseMessage response1 = client.GetAsync(ConfigurationManager.AppSettings["ProfileUri"]).Result;
                 string data1 = response1.Content.ReadAsStringAsync().Result;
                 // Only 2xx responses are deserialized. On any other status the body is read but
                 // not used, and the error is built from response headers.
@@ -965,7 +965,7 @@ namespace ObnoNia
                     cancelPointsRequest, Severity.Verbose);
                 providerEvent.StartDateTime = DateTime.Now;
                 int timeout;
-                HttpClient client = new HttpClient();
+                using HttpClient client = new HttpClient();
                 client.Timeout = int.TryParse(ConfigurationManager.AppSettings["TimeOut"], out timeout)
                     ? TimeSpan.FromMilliseconds(timeout)
                     : TimeSpan.FromMilliseconds(60000);
@@ -976,7 +976,7 @@ namespace ObnoNia
                 client.BaseAddress = new Uri(baseAddress);
 
                 // HTTP POST
-                HttpRequestMessage rq = new HttpRequestMessage();
+                using HttpRequestMessage rq = new HttpRequestMessage();
                 // This local serializer shadows the field. It serializes the request and
                 // deserializes the reply.
                 var serializer = new JavaScriptSerializer();
@@ -988,7 +988,7 @@ namespace ObnoNia
                 // participant id there. For example, "participants/{0}/refunds" with id 12345
                 // gives "participants/12345/refunds".
                 refundsUri = string.Format(ConfigurationManager.AppSettings["RefundsUri"], participantId);
-                HttpResponseMessage response1 = client.PostAsync(refundsUri, rq.Content).Result;
+                using HttpResponseMessage response1 = client.PostAsync(refundsUri, rq.Content).Result;
                 string data1 = response1.Content.ReadAsStringAsync().Result;
 
                 if (response1.IsSuccessStatusCode)
@@ -1297,7 +1297,7 @@ namespace ObnoNia
                     participantIdentity.accountIdentifier, Severity.Verbose);
                 providerEvent.StartDateTime = DateTime.Now;
                 int timeout;
-                HttpClient client = new HttpClient();
+                using HttpClient client = new HttpClient();
                 client.Timeout = int.TryParse(ConfigurationManager.AppSettings["TimeOut"], out timeout)
                     ? TimeSpan.FromMilliseconds(timeout)
                     : TimeSpan.FromMilliseconds(60000);
@@ -1307,7 +1307,7 @@ namespace ObnoNia
 
                 client.BaseAddress = new Uri(baseAddress);
 
-                HttpResponseMessage response1 = client.GetAsync(ConfigurationManager.AppSettings["ProfileUri"]).Result;
+                using HttpResponseMessage response1 = client.GetAsync(ConfigurationManager.AppSettings["ProfileUri"]).Result;
                 string data1 = response1.Content.ReadAsStringAsync().Result;
                 if (response1.IsSuccessStatusCode)
                 {
@@ -1502,7 +1502,7 @@ namespace ObnoNia
                     participantIdentity.accountIdentifier, Severity.Verbose);
                 providerEvent.StartDateTime = DateTime.Now;
                 int timeout;
-                HttpClient client = new HttpClient();
+                using HttpClient client = new HttpClient();
                 client.Timeout = int.TryParse(ConfigurationManager.AppSettings["TimeOut"], out timeout)
                     ? TimeSpan.FromMilliseconds(timeout)
                     : TimeSpan.FromMilliseconds(60000);
@@ -1511,7 +1511,7 @@ namespace ObnoNia
 
                 client.BaseAddress = new Uri(baseAddress);
 
-                HttpResponseMessage response1 = client.GetAsync(ConfigurationManager.AppSettings["PointsUri"]).Result;
+                using HttpResponseMessage response1 = client.GetAsync(ConfigurationManager.AppSettings["PointsUri"]).Result;
                 string data1 = response1.Content.ReadAsStringAsync().Result;
                 if (response1.IsSuccessStatusCode)
                 {
@@ -1738,7 +1738,7 @@ namespace ObnoNia
                     obnoNiaRequest, Severity.Verbose);
                 providerEvent.StartDateTime = DateTime.Now;
                 int timeout;
-                HttpClient client = new HttpClient();
+                using HttpClient client = new HttpClient();
                 client.Timeout = int.TryParse(ConfigurationManager.AppSettings["TimeOut"], out timeout)
                     ? TimeSpan.FromMilliseconds(timeout)
                     : TimeSpan.FromMilliseconds(60000);
@@ -1750,13 +1750,13 @@ namespace ObnoNia
                 client.BaseAddress = new Uri(baseAddress);
 
                 // HTTP POST
-                HttpRequestMessage rq = new HttpRequestMessage();
+                using HttpRequestMessage rq = new HttpRequestMessage();
                 var serializer = new JavaScriptSerializer();
                 string json = serializer.Serialize(obnoNiaRequest);
                 StringContent stringContent = new StringContent(json, Encoding.UTF8, "application/json");
                 rq.Content = stringContent;
 
-                HttpResponseMessage response1 =
+                using HttpResponseMessage response1 =
                     client.PostAsync(ConfigurationManager.AppSettings["RedemptionsUri"], rq.Content).Result;
                 string data1 = response1.Content.ReadAsStringAsync().Result;
 
@@ -2001,7 +2001,7 @@ namespace ObnoNia
                     obnoNiaRequest, Severity.Verbose);
                 providerEvent.StartDateTime = DateTime.Now;
                 int timeout;
-                HttpClient client = new HttpClient();
+                using HttpClient client = new HttpClient();
                 client.Timeout = int.TryParse(ConfigurationManager.AppSettings["TimeOut"], out timeout)
                     ? TimeSpan.FromMilliseconds(timeout)
                     : TimeSpan.FromMilliseconds(60000);
@@ -2010,7 +2010,7 @@ namespace ObnoNia
                 client.BaseAddress = new Uri(baseAddress);
 
                 // HTTP POST
-                HttpRequestMessage rq = new HttpRequestMessage();
+                using HttpRequestMessage rq = new HttpRequestMessage();
                 var serializer = new JavaScriptSerializer();
                 string json = serializer.Serialize(obnoNiaRequest);
                 StringContent stringContent = new StringContent(json, Encoding.UTF8, "application/json");
@@ -2020,7 +2020,7 @@ namespace ObnoNia
                 // RefundsUri must contain {0}, which receives the participant id. No LQ_AUTH_KEY
                 // header is sent on refunds.
                 refundsUri = string.Format(ConfigurationManager.AppSettings["RefundsUri"], participantId);
-                HttpResponseMessage response1 = client.PostAsync(refundsUri, rq.Content).Result;
+                using HttpResponseMessage response1 = client.PostAsync(refundsUri, rq.Content).Result;
                 string data1 = response1.Content.ReadAsStringAsync().Result;
 
                 if (response1.IsSuccessStatusCode)
