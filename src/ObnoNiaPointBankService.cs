@@ -708,17 +708,17 @@ namespace ObnoNia
 
                 client.BaseAddress = new Uri(baseAddress);
 
-                using HttpResponseMessage response1 = client.GetAsync(ConfigurationManager.AppSettings["ProfileUri"]).Result;
-                string data1 = response1.Content.ReadAsStringAsync().Result;
+                using HttpResponseMessage httpResponse = client.GetAsync(ConfigurationManager.AppSettings["ProfileUri"]).Result;
+                string responseBody = httpResponse.Content.ReadAsStringAsync().Result;
                 // Only 2xx responses are deserialized. On any other status the body is read but
                 // not used, and the error is built from response headers.
-                if (response1.IsSuccessStatusCode)
+                if (httpResponse.IsSuccessStatusCode)
                 {
-                    response = serializer.Deserialize<PartnersReturnsProfile>(data1.ToString());
+                    response = serializer.Deserialize<PartnersReturnsProfile>(responseBody);
                 }
                 else
                 {
-                    var header = response1.Headers;
+                    var header = httpResponse.Headers;
                     response = new PartnersReturnsProfile();
                     response.error = true;
                     response.errorResponse = new ErrorResponse();
@@ -988,16 +988,16 @@ namespace ObnoNia
                 // participant id there. For example, "participants/{0}/refunds" with id 12345
                 // gives "participants/12345/refunds".
                 refundsUri = string.Format(ConfigurationManager.AppSettings["RefundsUri"], participantId);
-                using HttpResponseMessage response1 = client.PostAsync(refundsUri, rq.Content).Result;
-                string data1 = response1.Content.ReadAsStringAsync().Result;
+                using HttpResponseMessage httpResponse = client.PostAsync(refundsUri, rq.Content).Result;
+                string responseBody = httpResponse.Content.ReadAsStringAsync().Result;
 
-                if (response1.IsSuccessStatusCode)
+                if (httpResponse.IsSuccessStatusCode)
                 {
-                    response = serializer.Deserialize<RefundsResponse>(data1.ToString());
+                    response = serializer.Deserialize<RefundsResponse>(responseBody);
                 }
                 else
                 {
-                    var header = response1.Headers;
+                    var header = httpResponse.Headers;
                     response = new RefundsResponse();
                     response.error = true;
                     response.errorResponse = new ErrorResponse();
@@ -1307,15 +1307,15 @@ namespace ObnoNia
 
                 client.BaseAddress = new Uri(baseAddress);
 
-                using HttpResponseMessage response1 = client.GetAsync(ConfigurationManager.AppSettings["ProfileUri"]).Result;
-                string data1 = response1.Content.ReadAsStringAsync().Result;
-                if (response1.IsSuccessStatusCode)
+                using HttpResponseMessage httpResponse = client.GetAsync(ConfigurationManager.AppSettings["ProfileUri"]).Result;
+                string responseBody = httpResponse.Content.ReadAsStringAsync().Result;
+                if (httpResponse.IsSuccessStatusCode)
                 {
-                    response = serializer.Deserialize<PartnersReturnsProfile>(data1.ToString());
+                    response = serializer.Deserialize<PartnersReturnsProfile>(responseBody);
                 }
                 else
                 {
-                    var header = response1.Headers;
+                    var header = httpResponse.Headers;
                     response = new PartnersReturnsProfile();
                     response.error = true;
                     response.errorResponse = new ErrorResponse();
@@ -1511,15 +1511,15 @@ namespace ObnoNia
 
                 client.BaseAddress = new Uri(baseAddress);
 
-                using HttpResponseMessage response1 = client.GetAsync(ConfigurationManager.AppSettings["PointsUri"]).Result;
-                string data1 = response1.Content.ReadAsStringAsync().Result;
-                if (response1.IsSuccessStatusCode)
+                using HttpResponseMessage httpResponse = client.GetAsync(ConfigurationManager.AppSettings["PointsUri"]).Result;
+                string responseBody = httpResponse.Content.ReadAsStringAsync().Result;
+                if (httpResponse.IsSuccessStatusCode)
                 {
-                    response = serializer.Deserialize<PointsBalanceResponse>(data1.ToString());
+                    response = serializer.Deserialize<PointsBalanceResponse>(responseBody);
                 }
                 else
                 {
-                    var header = response1.Headers;
+                    var header = httpResponse.Headers;
                     response = new PointsBalanceResponse();
                     response.error = true;
                     response.errorResponse = new ErrorResponse();
@@ -1756,17 +1756,17 @@ namespace ObnoNia
                 StringContent stringContent = new StringContent(json, Encoding.UTF8, "application/json");
                 rq.Content = stringContent;
 
-                using HttpResponseMessage response1 =
+                using HttpResponseMessage httpResponse =
                     client.PostAsync(ConfigurationManager.AppSettings["RedemptionsUri"], rq.Content).Result;
-                string data1 = response1.Content.ReadAsStringAsync().Result;
+                string responseBody = httpResponse.Content.ReadAsStringAsync().Result;
 
-                if (response1.IsSuccessStatusCode)
+                if (httpResponse.IsSuccessStatusCode)
                 {
-                    response = serializer.Deserialize<RedemptionsResponse>(data1.ToString());
+                    response = serializer.Deserialize<RedemptionsResponse>(responseBody);
                 }
                 else
                 {
-                    var header = response1.Headers;
+                    var header = httpResponse.Headers;
                     response = new RedemptionsResponse();
                     response.error = true;
                     response.errorResponse = new ErrorResponse();
@@ -2020,16 +2020,16 @@ namespace ObnoNia
                 // RefundsUri must contain {0}, which receives the participant id. No LQ_AUTH_KEY
                 // header is sent on refunds.
                 refundsUri = string.Format(ConfigurationManager.AppSettings["RefundsUri"], participantId);
-                using HttpResponseMessage response1 = client.PostAsync(refundsUri, rq.Content).Result;
-                string data1 = response1.Content.ReadAsStringAsync().Result;
+                using HttpResponseMessage httpResponse = client.PostAsync(refundsUri, rq.Content).Result;
+                string responseBody = httpResponse.Content.ReadAsStringAsync().Result;
 
-                if (response1.IsSuccessStatusCode)
+                if (httpResponse.IsSuccessStatusCode)
                 {
-                    response = serializer.Deserialize<RefundsResponse>(data1.ToString());
+                    response = serializer.Deserialize<RefundsResponse>(responseBody);
                 }
                 else
                 {
-                    var header = response1.Headers;
+                    var header = httpResponse.Headers;
                     response = new RefundsResponse();
                     response.error = true;
                     response.errorResponse = new ErrorResponse();
