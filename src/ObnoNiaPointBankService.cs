@@ -976,19 +976,17 @@ namespace ObnoNia
                 client.BaseAddress = new Uri(baseAddress);
 
                 // HTTP POST
-                using HttpRequestMessage rq = new HttpRequestMessage();
                 // This local serializer shadows the field. It serializes the request and
                 // deserializes the reply.
                 var serializer = new JavaScriptSerializer();
                 string json = serializer.Serialize(cancelPointsRequest);
-                StringContent stringContent = new StringContent(json, Encoding.UTF8, "application/json");
-                rq.Content = stringContent;
+                using StringContent stringContent = new StringContent(json, Encoding.UTF8, "application/json");
 
                 // RefundsUri must contain a {0} placeholder, and string.Format puts the
                 // participant id there. For example, "participants/{0}/refunds" with id 12345
                 // gives "participants/12345/refunds".
                 refundsUri = string.Format(ConfigurationManager.AppSettings["RefundsUri"], participantId);
-                using HttpResponseMessage httpResponse = client.PostAsync(refundsUri, rq.Content).Result;
+                using HttpResponseMessage httpResponse = client.PostAsync(refundsUri, stringContent).Result;
                 string responseBody = httpResponse.Content.ReadAsStringAsync().Result;
 
                 if (httpResponse.IsSuccessStatusCode)
@@ -1750,14 +1748,12 @@ namespace ObnoNia
                 client.BaseAddress = new Uri(baseAddress);
 
                 // HTTP POST
-                using HttpRequestMessage rq = new HttpRequestMessage();
                 var serializer = new JavaScriptSerializer();
                 string json = serializer.Serialize(obnoNiaRequest);
-                StringContent stringContent = new StringContent(json, Encoding.UTF8, "application/json");
-                rq.Content = stringContent;
+                using StringContent stringContent = new StringContent(json, Encoding.UTF8, "application/json");
 
                 using HttpResponseMessage httpResponse =
-                    client.PostAsync(ConfigurationManager.AppSettings["RedemptionsUri"], rq.Content).Result;
+                    client.PostAsync(ConfigurationManager.AppSettings["RedemptionsUri"], stringContent).Result;
                 string responseBody = httpResponse.Content.ReadAsStringAsync().Result;
 
                 if (httpResponse.IsSuccessStatusCode)
@@ -2010,17 +2006,15 @@ namespace ObnoNia
                 client.BaseAddress = new Uri(baseAddress);
 
                 // HTTP POST
-                using HttpRequestMessage rq = new HttpRequestMessage();
                 var serializer = new JavaScriptSerializer();
                 string json = serializer.Serialize(obnoNiaRequest);
-                StringContent stringContent = new StringContent(json, Encoding.UTF8, "application/json");
-                rq.Content = stringContent;
+                using StringContent stringContent = new StringContent(json, Encoding.UTF8, "application/json");
 
 
                 // RefundsUri must contain {0}, which receives the participant id. No LQ_AUTH_KEY
                 // header is sent on refunds.
                 refundsUri = string.Format(ConfigurationManager.AppSettings["RefundsUri"], participantId);
-                using HttpResponseMessage httpResponse = client.PostAsync(refundsUri, rq.Content).Result;
+                using HttpResponseMessage httpResponse = client.PostAsync(refundsUri, stringContent).Result;
                 string responseBody = httpResponse.Content.ReadAsStringAsync().Result;
 
                 if (httpResponse.IsSuccessStatusCode)
