@@ -976,9 +976,6 @@ namespace ObnoNia
                 client.BaseAddress = new Uri(baseAddress);
 
                 // HTTP POST
-                // This local serializer shadows the field. It serializes the request and
-                // deserializes the reply.
-                var serializer = new JavaScriptSerializer();
                 string json = serializer.Serialize(cancelPointsRequest);
                 using StringContent stringContent = new StringContent(json, Encoding.UTF8, "application/json");
 
@@ -1748,7 +1745,6 @@ namespace ObnoNia
                 client.BaseAddress = new Uri(baseAddress);
 
                 // HTTP POST
-                var serializer = new JavaScriptSerializer();
                 string json = serializer.Serialize(obnoNiaRequest);
                 using StringContent stringContent = new StringContent(json, Encoding.UTF8, "application/json");
 
@@ -2006,7 +2002,6 @@ namespace ObnoNia
                 client.BaseAddress = new Uri(baseAddress);
 
                 // HTTP POST
-                var serializer = new JavaScriptSerializer();
                 string json = serializer.Serialize(obnoNiaRequest);
                 using StringContent stringContent = new StringContent(json, Encoding.UTF8, "application/json");
 
