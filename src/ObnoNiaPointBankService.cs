@@ -747,11 +747,11 @@ namespace ObnoNia
                 // still returns SUCCESS, with response.error set, and the caller maps it.
                 serviceCallStatus = PopulateStatus(ErrorFields.SUCCESS, new Dictionary<string, string>(), true);
             }
-            catch (AggregateException to) when (to.InnerException is System.Threading.Tasks.TaskCanceledException)
+            catch (AggregateException timedOut) when (timedOut.InnerException is System.Threading.Tasks.TaskCanceledException)
             {
                 UpdateProviderEvent(Mode.Error);
                 serviceCallStatus = PopulateStatus(ErrorFields.TIMEOUT, new Dictionary<string, string>(), true);
-                EventServiceHelper.MakeLogEntry("ProcessingError", providerEvent, to,
+                EventServiceHelper.MakeLogEntry("ProcessingError", providerEvent, timedOut,
                     AppDomain.CurrentDomain.FriendlyName, Severity.Error);
             }
             catch (Exception ex)
@@ -1017,11 +1017,11 @@ namespace ObnoNia
                     response, Severity.Verbose);
                 serviceCallStatus = PopulateStatus(ErrorFields.SUCCESS, new Dictionary<string, string>(), true);
             }
-            catch (AggregateException to) when (to.InnerException is System.Threading.Tasks.TaskCanceledException)
+            catch (AggregateException timedOut) when (timedOut.InnerException is System.Threading.Tasks.TaskCanceledException)
             {
                 UpdateProviderEvent(Mode.Error);
                 serviceCallStatus = PopulateStatus(ErrorFields.TIMEOUT, new Dictionary<string, string>(), true);
-                EventServiceHelper.MakeLogEntry("ProcessingError", providerEvent, to, AppDomain.CurrentDomain.FriendlyName,
+                EventServiceHelper.MakeLogEntry("ProcessingError", providerEvent, timedOut, AppDomain.CurrentDomain.FriendlyName,
                     Severity.Error);
             }
             catch (Exception ex)
@@ -1335,11 +1335,11 @@ namespace ObnoNia
                     response, Severity.Verbose);
                 serviceCallStatus = PopulateStatus(ErrorFields.SUCCESS, new Dictionary<string, string>(), true);
             }
-            catch (AggregateException to) when (to.InnerException is System.Threading.Tasks.TaskCanceledException)
+            catch (AggregateException timedOut) when (timedOut.InnerException is System.Threading.Tasks.TaskCanceledException)
             {
                 UpdateProviderEvent(Mode.Error);
                 serviceCallStatus = PopulateStatus(ErrorFields.TIMEOUT, new Dictionary<string, string>(), true);
-                EventServiceHelper.MakeLogEntry("ProcessingError", providerEvent, to,
+                EventServiceHelper.MakeLogEntry("ProcessingError", providerEvent, timedOut,
                     AppDomain.CurrentDomain.FriendlyName, Severity.Error);
             }
             catch (Exception ex)
@@ -1539,11 +1539,11 @@ namespace ObnoNia
                     response, Severity.Verbose);
                 serviceCallStatus = PopulateStatus(ErrorFields.SUCCESS, new Dictionary<string, string>(), true);
             }
-            catch (AggregateException to) when (to.InnerException is System.Threading.Tasks.TaskCanceledException)
+            catch (AggregateException timedOut) when (timedOut.InnerException is System.Threading.Tasks.TaskCanceledException)
             {
                 UpdateProviderEvent(Mode.Error);
                 serviceCallStatus = PopulateStatus(ErrorFields.TIMEOUT, new Dictionary<string, string>(), true);
-                EventServiceHelper.MakeLogEntry("ProcessingError", providerEvent, to,
+                EventServiceHelper.MakeLogEntry("ProcessingError", providerEvent, timedOut,
                     AppDomain.CurrentDomain.FriendlyName, Severity.Error);
             }
             catch (Exception ex)
@@ -1783,11 +1783,11 @@ namespace ObnoNia
                     response, Severity.Verbose);
                 serviceCallStatus = PopulateStatus(ErrorFields.SUCCESS, new Dictionary<string, string>(), true);
             }
-            catch (AggregateException to) when (to.InnerException is System.Threading.Tasks.TaskCanceledException)
+            catch (AggregateException timedOut) when (timedOut.InnerException is System.Threading.Tasks.TaskCanceledException)
             {
                 UpdateProviderEvent(Mode.Error);
                 serviceCallStatus = PopulateStatus(ErrorFields.TIMEOUT, new Dictionary<string, string>(), true);
-                EventServiceHelper.MakeLogEntry("ProcessingError", providerEvent, to,
+                EventServiceHelper.MakeLogEntry("ProcessingError", providerEvent, timedOut,
                     AppDomain.CurrentDomain.FriendlyName, Severity.Error);
             }
             catch (Exception ex)
@@ -2043,11 +2043,11 @@ namespace ObnoNia
                     response, Severity.Verbose);
                 serviceCallStatus = PopulateStatus(ErrorFields.SUCCESS, new Dictionary<string, string>(), true);
             }
-            catch (AggregateException to) when (to.InnerException is System.Threading.Tasks.TaskCanceledException)
+            catch (AggregateException timedOut) when (timedOut.InnerException is System.Threading.Tasks.TaskCanceledException)
             {
                 UpdateProviderEvent(Mode.Error);
                 serviceCallStatus = PopulateStatus(ErrorFields.TIMEOUT, new Dictionary<string, string>(), true);
-                EventServiceHelper.MakeLogEntry("ProcessingError", providerEvent, to,
+                EventServiceHelper.MakeLogEntry("ProcessingError", providerEvent, timedOut,
                     AppDomain.CurrentDomain.FriendlyName, Severity.Error);
             }
             catch (Exception ex)
