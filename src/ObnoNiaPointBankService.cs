@@ -646,14 +646,14 @@ namespace ObnoNia
                                 // always holds exactly one entry when an address is present.
                                 result.participant.contactInformation.contactInformation.addresses =
                                     new Collection<Address>();
-                                Address add = new Address();
-                                add.addressLine1 = obnoniaResponseObject.address.street;
-                                add.addressLine2 = obnoniaResponseObject.address.street2;
-                                add.city = obnoniaResponseObject.address.city;
-                                add.countryCode = obnoniaResponseObject.address.countryCode;
-                                add.postalCode = obnoniaResponseObject.address.postalCode;
-                                add.stateProvince = obnoniaResponseObject.address.stateProvince;
-                                result.participant.contactInformation.contactInformation.addresses.Add(add);
+                                Address address = new Address();
+                                address.addressLine1 = obnoniaResponseObject.address.street;
+                                address.addressLine2 = obnoniaResponseObject.address.street2;
+                                address.city = obnoniaResponseObject.address.city;
+                                address.countryCode = obnoniaResponseObject.address.countryCode;
+                                address.postalCode = obnoniaResponseObject.address.postalCode;
+                                address.stateProvince = obnoniaResponseObject.address.stateProvince;
+                                result.participant.contactInformation.contactInformation.addresses.Add(address);
 
                             }
                             // SUCCESS is set only on this path. If the exchange succeeded but the
@@ -1245,14 +1245,14 @@ namespace ObnoNia
                             {
                                 result.participant.contactInformation.contactInformation.addresses =
                                     new Collection<Address>();
-                                Address add = new Address();
-                                add.addressLine1 = obnoniaResponseObject.address.street;
-                                add.addressLine2 = obnoniaResponseObject.address.street2;
-                                add.city = obnoniaResponseObject.address.city;
-                                add.countryCode = obnoniaResponseObject.address.countryCode;
-                                add.postalCode = obnoniaResponseObject.address.postalCode;
-                                add.stateProvince = obnoniaResponseObject.address.stateProvince;
-                                result.participant.contactInformation.contactInformation.addresses.Add(add);
+                                Address address = new Address();
+                                address.addressLine1 = obnoniaResponseObject.address.street;
+                                address.addressLine2 = obnoniaResponseObject.address.street2;
+                                address.city = obnoniaResponseObject.address.city;
+                                address.countryCode = obnoniaResponseObject.address.countryCode;
+                                address.postalCode = obnoniaResponseObject.address.postalCode;
+                                address.stateProvince = obnoniaResponseObject.address.stateProvince;
+                                result.participant.contactInformation.contactInformation.addresses.Add(address);
 
                             }
                             result.status = PopulateStatus(ErrorFields.SUCCESS, new Dictionary<string, string>(), true);
