@@ -2176,7 +2176,7 @@ namespace ObnoNia
                         {
                             foreach (var parameter in parameters)
                             {
-                                detailedMessage = detailedMessage.Replace(string.Format("{0}", parameter.Key),
+                                detailedMessage = detailedMessage.Replace(parameter.Key,
                                     parameter.Value);
                                 // Braces are stripped inside the loop, so they are removed only
                                 // when at least one parameter is supplied. A null or empty
