@@ -12,7 +12,7 @@ using static ObnoNia.Tests.Platform;
 
 namespace ObnoNia.Tests
 {
-    /// <summary>Jobs 1-6 against the points service replacement, started fresh for each test.</summary>
+    /// <summary>The operations that call the points service, against its replacement, started fresh for each test.</summary>
     public class ProviderTests : IDisposable
     {
         private readonly PointsService service = new PointsService(ConfigurationManager.AppSettings["BaseAddress"]);
